@@ -31,11 +31,12 @@ namespace GTA
         internal static readonly List<Entity> Entities = new List<Entity>();
         internal static readonly List<Script> Scripts = new List<Script>();
         private static readonly List<Explosion> ExplosionList = new List<Explosion>();
+        private static readonly GameBuild LegacyBuild = new GameBuild(GameFamily.Legacy, "1.0.3586.0");
         private static int _nextHandle = 1;
 
         public static int GameTime { get; private set; }
         public static Ped PlayerPed { get; private set; }
-        public static GameBuild Build { get; set; } = new GameBuild(GameFamily.Legacy, "1.0.3586.0");
+        public static GameBuild Build { get; set; } = LegacyBuild;
         public static IReadOnlyList<Explosion> Explosions => ExplosionList;
 
         /// <summary>Empties the world, forgets the scripts and sets the clock to 0 and the build to Legacy.</summary>
@@ -47,7 +48,7 @@ namespace GTA
             _nextHandle = 1;
             GameTime = 0;
             PlayerPed = null;
-            Build = new GameBuild(GameFamily.Legacy, "1.0.3586.0");
+            Build = LegacyBuild;
         }
 
         public static Ped CreatePlayer(Vector3 position, int health, int armour)

@@ -38,7 +38,7 @@ namespace StandInHost
                 return 2;
             }
 
-            GameHost.Build = new GameBuild(gameFamily, "1.0.3586.0");
+            GameHost.Build = new GameBuild(gameFamily, GameHost.Build.Version);
             Ped player = GameHost.CreatePlayer(Vector3.Zero, 200, 50);
             Ped shooter = GameHost.CreatePed(new Vector3(10f, 0f, 0f), 200, 0);
             GameHost.GiveWeapon(shooter, args[0], args[1] == "none" ? new string[0] : new[] { args[1] });
