@@ -228,8 +228,8 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
 
             int currentHealth = N.Health(victim.Handle);
             // Health is only ever raised here, never lowered, and it is capped at the ped's
-            // maximum health.
-            if (desiredHealth > currentHealth)
+            // maximum health; a hit that killed the victim is left as it is.
+            if (!victim.IsDead && desiredHealth > currentHealth)
                 N.SetHealth(victim.Handle, Math.Min(desiredHealth, N.MaxHealth(victim.Handle)));
 
             IncendiaryState state;

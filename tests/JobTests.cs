@@ -113,6 +113,9 @@ namespace WorkingMk2AmmoForNPC.Tests
             Assert.True(Npc.IsOnFire);
             RunTo(time + 10050);
             Assert.False(Npc.IsOnFire);
+            // A hit that kills is not given back its 10 %.
+            HitNpc(time + 10100, damage: 300);
+            Assert.True(Npc.IsDead);
         }
 
         [Fact]
