@@ -78,13 +78,13 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
                 // Vehicles near the player are checked first, so a shot that hit the player's
                 // surroundings explodes at that vehicle rather than at some other target. The 18 m
                 // search is then narrowed to 10 m (100 squared).
-                Vehicle[] vehicles = World.GetNearbyVehicles(player.Position, 18.0f);
+                Vehicle[] vehicles = World.GetNearbyVehicles(player.Position, WorkingMk2AmmoNPC.PlayerCoverVehicleSearchRadius);
                 for (int i = 0; i < vehicles.Length; i++)
                 {
                     Vehicle vehicle = vehicles[i];
                     if (vehicle == null || !vehicle.Exists())
                         continue;
-                    if (N.DistanceSq(player.Position, vehicle.Position) > 100.0f)
+                    if (N.DistanceSq(player.Position, vehicle.Position) > WorkingMk2AmmoNPC.PlayerNearCoverVehicleMaxDistanceSq)
                         continue;
                     if (!N.WasDamagedByWeapon(vehicle.Handle, shooter.Handle, rule.WeaponHash))
                         continue;
@@ -240,7 +240,7 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
             // Each hit counts toward ignition, but a burning victim is not lit again, and ignition
             // waits until now reaches PendingSince; after that each hit has a 35 percent chance to
             // start the fire.
-            if (state.IsIgnited || now - state.PendingSince < 0 || !N.Roll(35))
+            if (state.IsIgnited || now - state.PendingSince < WorkingMk2AmmoNPC.IncendiaryIgniteDelayMs || !N.Roll(WorkingMk2AmmoNPC.IncendiaryIgniteChancePercent))
                 return;
 
             N.StartFire(victim.Handle);
@@ -295,7 +295,7 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
                 {
                     // A pending ignition that gets no further hit within 1600 ms is dropped, so
                     // scattered hits spread over time never set the victim alight.
-                    if (state.PendingSince != 0 && now - state.LastHitAt > 1600)
+                    if (state.PendingSince != 0 && now - state.LastHitAt > WorkingMk2AmmoNPC.IncendiaryPendingWindowMs)
                         state.ClearPending();
                     continue;
                 }
@@ -303,7 +303,7 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
                 // The fire is held for 10 seconds from ignition; state is cleared only after the
                 // fire has really gone out, so a fire that keeps burning is stopped again on the
                 // next update.
-                if (now - state.IgnitedAt >= 10000)
+                if (now - state.IgnitedAt >= WorkingMk2AmmoNPC.IncendiaryKeepAliveMs)
                 {
                     N.StopFire(victim.Handle);
                     if (!N.OnFire(victim.Handle))
@@ -313,7 +313,7 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
 
                 // A fire that went out early is restarted at most every 250 ms, and the refresh
                 // time moves forward only when the restart works.
-                if (!N.OnFire(victim.Handle) && now - state.LastRefreshAt >= 250)
+                if (!N.OnFire(victim.Handle) && now - state.LastRefreshAt >= WorkingMk2AmmoNPC.IncendiaryRefreshIntervalMs)
                 {
                     N.StartFire(victim.Handle);
                     if (N.OnFire(victim.Handle))
@@ -368,13 +368,13 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
             {
                 // Body health is doubled: the recorded loss is taken off once more and never goes
                 // below zero. Engine health has no such floor.
-                float body = Math.Max(0.0f, N.VehicleBody(vehicle.Handle) - (snapshot.BodyLoss * 1.0f));
+                float body = Math.Max(0.0f, N.VehicleBody(vehicle.Handle) - snapshot.BodyLoss * (WorkingMk2AmmoNPC.FmjVehicleMultiplier - 1.0f));
                 N.SetVehicleBody(vehicle.Handle, body);
             }
 
             if (snapshot.EngineLoss > 0.0f)
             {
-                float engine = N.VehicleEngine(vehicle.Handle) - (snapshot.EngineLoss * 1.0f);
+                float engine = N.VehicleEngine(vehicle.Handle) - snapshot.EngineLoss * (WorkingMk2AmmoNPC.FmjVehicleMultiplier - 1.0f);
                 N.SetVehicleEngine(vehicle.Handle, engine);
             }
 
