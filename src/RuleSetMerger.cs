@@ -10,11 +10,11 @@ internal static class RuleSetMerger
     {
         // Works on a copy, so the caller's instance is never changed.
         var result = value == null ? new HeadshotRuleConfig() : value.Clone();
-        if (result.Multiplier <= 0f) result.Multiplier = 1000f;
+        if (result.Multiplier <= 0f) result.Multiplier = WorkingMk2AmmoNPC.HeadshotDefaultMultiplier;
         if (result.Multiplier < 1f) result.Multiplier = 1f;
-        if (result.NormalAmmoScanRadius <= 0f) result.NormalAmmoScanRadius = 90f;
-        if (result.HeadBoneId == 0) result.HeadBoneId = 31086;
-        if (result.HeadAnchorRadius <= 0f) result.HeadAnchorRadius = 0.30f;
+        if (result.NormalAmmoScanRadius <= 0f) result.NormalAmmoScanRadius = WorkingMk2AmmoNPC.HeadshotNormalAmmoDefaultRadius;
+        if (result.HeadBoneId == 0) result.HeadBoneId = HeadshotRuntimeConfig.DefaultHeadBoneId;
+        if (result.HeadAnchorRadius <= 0f) result.HeadAnchorRadius = WorkingMk2AmmoNPC.HeadshotDefaultHeadAnchorRadius;
         return result;
     }
 

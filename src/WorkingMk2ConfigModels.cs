@@ -23,15 +23,15 @@ public sealed class HeadshotRuleConfig
     /// Normalisation replaces a value of 0 or less with 1000 and raises any value under 1 to 1, so
     /// headshots never reduce damage.
     /// </summary>
-    public float Multiplier { get; set; } = 1000f;
+    public float Multiplier { get; set; } = WorkingMk2AmmoNPC.HeadshotDefaultMultiplier;
     public bool IncludeNormalAmmo { get; set; } = true;
-    public float NormalAmmoScanRadius { get; set; } = 90f;
+    public float NormalAmmoScanRadius { get; set; } = WorkingMk2AmmoNPC.HeadshotNormalAmmoDefaultRadius;
     /// <summary>
     /// Normalisation replaces 0 with this same id.
     /// </summary>
-    public int HeadBoneId { get; set; } = 31086;
+    public int HeadBoneId { get; set; } = HeadshotRuntimeConfig.DefaultHeadBoneId;
     public bool EnableHeadAnchorFallback { get; set; } = true;
-    public float HeadAnchorRadius { get; set; } = 0.30f;
+    public float HeadAnchorRadius { get; set; } = WorkingMk2AmmoNPC.HeadshotDefaultHeadAnchorRadius;
     public HeadshotRuleConfig Clone() => new HeadshotRuleConfig { Enabled = Enabled, Multiplier = Multiplier, IncludeNormalAmmo = IncludeNormalAmmo, NormalAmmoScanRadius = NormalAmmoScanRadius, HeadBoneId = HeadBoneId, EnableHeadAnchorFallback = EnableHeadAnchorFallback, HeadAnchorRadius = HeadAnchorRadius };
 }
 

@@ -20,13 +20,13 @@ namespace WorkingMk2AmmoForNPC
             config.Headshot.Enabled = true;
             // Any value above 1 turns on extra headshot damage equal to (Multiplier - 1) times the
             // loss, so 1000 makes a headshot all but always lethal.
-            config.Headshot.Multiplier = 1000.0f;
+            config.Headshot.Multiplier = WorkingMk2AmmoNPC.HeadshotDefaultMultiplier;
             config.Headshot.IncludeNormalAmmo = true;
-            config.Headshot.NormalAmmoScanRadius = 90.0f;
-            config.Headshot.HeadBoneId = 31086;
+            config.Headshot.NormalAmmoScanRadius = WorkingMk2AmmoNPC.HeadshotNormalAmmoDefaultRadius;
+            config.Headshot.HeadBoneId = HeadshotRuntimeConfig.DefaultHeadBoneId;
             config.Headshot.EnableHeadAnchorFallback = true;
             // This is a radius in metres; the detector compares it squared, 0.3 m giving 0.09.
-            config.Headshot.HeadAnchorRadius = 0.30f;
+            config.Headshot.HeadAnchorRadius = WorkingMk2AmmoNPC.HeadshotDefaultHeadAnchorRadius;
             config.Rules = CreateRules();
             return config;
         }
