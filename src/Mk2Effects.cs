@@ -134,7 +134,7 @@ private static bool TryHeadshotOnly(WorkingMk2AmmoNPC owner, Ped shooter, Ped pl
             Vector3 boneCoords;
             // The damaged bone's position is tried first; then the last impact, if it lies within
             // NearVictimDistanceSq of the victim; and last of all the victim's own position.
-            if (N.TryBoneWorldPos(victim, out boneCoords))
+            if (N.TryLastDamageBoneWorldPos(victim, out boneCoords))
                 return boneCoords;
 
             Vector3 impact;

@@ -135,11 +135,6 @@ internal static class N
         return TryLastDamageBoneId(ped, out int boneId) && TryBoneWorldPos(ped, boneId, out pos);
     }
 
-    /// <summary>
-    /// An overload with no bone id that means the last damaged bone, not any fixed bone.
-    /// </summary>
-    public static bool TryBoneWorldPos(Ped ped, out Vector3 pos) => TryLastDamageBoneWorldPos(ped, out pos);
-
     public static Vector3 Coords(int entityHandle) { try { return UnifiedNative.Call<Vector3>(Hashes.GetEntityCoords, entityHandle, true); } catch { return Vector3.Zero; } }
     public static int Armour(Ped ped) { try { return UnifiedNative.Call<int>(Hashes.GetPedArmour, ped.Handle); } catch { return 0; } }
     public static int Health(int entityHandle) { try { return UnifiedNative.Call<int>(Hashes.GetEntityHealth, entityHandle); } catch { return 0; } }
